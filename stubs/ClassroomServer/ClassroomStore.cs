@@ -1,3 +1,4 @@
+// Part of the stand-in for the school's server (see Program.cs), not the real server.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;

@@ -1,6 +1,7 @@
-namespace ClassroomServer;
+// Part of the stand-in for the school's server: the wire shapes of shared/api.md, written as
+// the stand-in sends them, and the shape of its seed file.
 
-// Wire shapes of shared/api.md, written as the server sends them, and the seed file's shape.
+namespace ClassroomServer;
 
 public sealed record Assignment(long Id, string Title, string? Content, string DueText, string? AttachmentName, string? Url, DateTimeOffset CreatedAt);
 

@@ -1,3 +1,4 @@
+// Part of the stand-in for the school's server (see Program.cs), not the real server.
 using System.Net.WebSockets;
 using System.Threading.Channels;
 
