@@ -52,7 +52,7 @@ public sealed class RealtimeClient : IAsyncDisposable
             }
             catch (Exception)
             {
-                // Every other failure, like a close from the server, ends in a retry below.
+                // Any other failure ends, like a close from the server, in a retry below.
             }
 
             StatusChanged?.Invoke(this, "实时连接已断开，正在重连…");
