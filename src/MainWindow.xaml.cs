@@ -31,6 +31,7 @@ public partial class MainWindow : Window
     };
     private bool _allowExit;
     private bool _loadingClassroom;
+    private bool _classroomSwitchPending;
     private bool _processingAlerts;
     private bool _trayTipShown;
     private ClassroomDto? CurrentClassroom => ClassroomPicker.SelectedItem as ClassroomDto;
@@ -129,20 +130,23 @@ public partial class MainWindow : Window
         // After a switch the known set is rebuilt without toasts, so the new classroom's existing
         // assignments are not announced as new.
         _knownAssignmentIds.Clear();
+        _classroomSwitchPending = true;
         await RefreshCurrentClassroomAsync(notifyNewAssignments: false, quiet: false);
     }
 
     private async Task RefreshCurrentClassroomAsync(bool notifyNewAssignments, bool quiet)
     {
-        // Only one refresh runs at a time. A timer tick, realtime push or classroom switch that
-        // arrives while a refresh is running returns at once and is not queued, so the next tick,
-        // 30 seconds later, has to pick up the change.
+        // Only one refresh runs at a time. A timer tick or realtime push that arrives while a
+        // refresh is running returns at once and is not queued, so the next tick, 30 seconds
+        // later, has to pick up the change. A classroom switch is kept pending and run when the
+        // running refresh ends.
         if (_loadingClassroom || CurrentClassroom is null)
         {
             return;
         }
 
         _loadingClassroom = true;
+        _classroomSwitchPending = false;
         try
         {
             if (!quiet)
@@ -151,6 +155,12 @@ public partial class MainWindow : Window
             }
 
             var detail = await _apiClient.GetClassroomAsync(CurrentClassroom.Id);
+            // A switch made during the request makes this reply stale, so none of it is shown.
+            if (_classroomSwitchPending)
+            {
+                return;
+            }
+
             // New assignments are worked out before the known-id set is replaced below, so this
             // step must stay ahead of it. They are sorted oldest first so the toasts appear in the
             // order the assignments were created.
@@ -201,6 +211,10 @@ public partial class MainWindow : Window
         finally
         {
             _loadingClassroom = false;
+            if (_classroomSwitchPending)
+            {
+                await RefreshCurrentClassroomAsync(notifyNewAssignments: false, quiet: false);
+            }
         }
     }
 
