@@ -24,7 +24,8 @@ public partial class LoginWindow : Window
 
     private async void PasswordInput_OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (e.Key == System.Windows.Input.Key.Enter)
+        // The disabled button marks a pending login, and Enter waits for it like a click does.
+        if (e.Key == System.Windows.Input.Key.Enter && LoginButton.IsEnabled)
         {
             await LoginAsync();
         }
