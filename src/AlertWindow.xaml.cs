@@ -95,7 +95,10 @@ public partial class AlertWindow : Window
     private void ForceForeground()
     {
         var handle = new WindowInteropHelper(this).Handle;
-        SetWindowPos(handle, HwndTopmost, (int)Left, (int)Top, (int)Width, (int)Height, SwpShowWindow);
+        // SetWindowPos takes physical pixels, while Left, Top, Width and Height are in
+        // device-independent units, so they are scaled by the window's DPI first.
+        var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+        SetWindowPos(handle, HwndTopmost, (int)(Left * dpi.DpiScaleX), (int)(Top * dpi.DpiScaleY), (int)(Width * dpi.DpiScaleX), (int)(Height * dpi.DpiScaleY), SwpShowWindow);
         // 9 is SW_RESTORE, which restores the window if it is minimised before it is brought
         // forward.
         ShowWindow(handle, 9);
