@@ -92,14 +92,16 @@ public sealed class ApiClient : IDisposable
                    ?? throw new ApiException("服务器返回了空数据。", response.StatusCode);
         }
 
-        // Error text comes from a JSON "message" field when one exists. Other bodies fall back to
+        // Error text comes from a JSON "message" string when one exists. Other bodies fall back to
         // a message based on the status code; for example, a 502 gives "服务器请求失败（502）".
         var raw = await response.Content.ReadAsStringAsync(cancellationToken);
         string? message = null;
         try
         {
             using var json = JsonDocument.Parse(raw);
-            message = json.RootElement.TryGetProperty("message", out var messageElement)
+            message = json.RootElement.ValueKind == JsonValueKind.Object
+                      && json.RootElement.TryGetProperty("message", out var messageElement)
+                      && messageElement.ValueKind == JsonValueKind.String
                 ? messageElement.GetString()
                 : null;
         }
