@@ -439,6 +439,13 @@ public partial class MainWindow : Window
             e.Cancel = true;
             HideToTray(showTip: true);
         }
+        else if (!_allowExit)
+        {
+            // Without close-to-tray a close is a full exit, so it takes the exit path, which
+            // disposes the icon, the timer and both clients before Shutdown closes the window.
+            e.Cancel = true;
+            _ = ExitApplicationAsync();
+        }
     }
 
     private void HideToTray(bool showTip)
