@@ -57,7 +57,7 @@ public partial class MainWindow : Window
         _realtimeClient.StatusChanged += RealtimeClient_OnStatusChanged;
         _realtimeClient.ClassroomUpdated += RealtimeClient_OnClassroomUpdated;
         _trayIcon = CreateTrayIcon();
-        _refreshTimer = new System.Windows.Threading.DispatcherTimer
+        _refreshTimer = new DispatcherTimer
         {
             Interval = TimeSpan.FromSeconds(30)
         };
